@@ -180,7 +180,7 @@ namespace CharmGoldFish
                 "Chance, in percent (0 to 100), that a valuable you are the first to discover is duplicated. 0 = never, 100 = always.");
         }
 
-        internal CharmCore.Api.CharmSetting DuplicateChancePercent { get; }
+        internal CharmSetting DuplicateChancePercent { get; }
 
         public override string Description =>
             Domain.LuckyCatchText.Describe(DuplicateChancePercent.Value, WearPercent);

@@ -141,7 +141,7 @@ namespace CharmGoldFish
     }
 
     /// <summary>
-    /// The carried. On a win the host makes a copy of the valuable worth the valuable's
+    /// The carried charm. On a win the host makes a copy of the valuable worth the valuable's
     /// current value, and the Gold Fish pays for it: its value loss is a percentage of
     /// what the copy is worth (WearPercent, default 100%, broken when it cannot pay).
     /// </summary>
